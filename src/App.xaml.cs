@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZenveNix
+{
+    public partial class App : Application
+    {
+    }
+}
