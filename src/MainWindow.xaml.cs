@@ -356,7 +356,16 @@ namespace ZenveNix
                 SaveRecent();
                 return;
             }
-            string text = File.ReadAllText(path, Encoding.UTF8);
+            string text;
+            try
+            {
+                text = File.ReadAllText(path, Encoding.UTF8);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                StatusText.Text = "Failed to open: " + ex.Message;
+                return;
+            }
             await SetMarkdownAsync(text);
             _currentFile = path;
             _savedContent = await GetMarkdownAsync();
@@ -380,7 +389,15 @@ namespace ZenveNix
             if (_currentFile == null)
                 return await SaveAsDialogAsync();
             string md = await GetMarkdownAsync();
-            File.WriteAllText(_currentFile, md, new UTF8Encoding(false));
+            try
+            {
+                File.WriteAllText(_currentFile, md, new UTF8Encoding(false));
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                StatusText.Text = "Failed to save: " + ex.Message;
+                return false;
+            }
             _savedContent = md;
             StatusText.Text = "Saved: " + _currentFile;
             return true;
@@ -397,7 +414,15 @@ namespace ZenveNix
             if (dialog.ShowDialog() == true)
             {
                 string md = await GetMarkdownAsync();
-                File.WriteAllText(dialog.FileName, md, new UTF8Encoding(false));
+                try
+                {
+                    File.WriteAllText(dialog.FileName, md, new UTF8Encoding(false));
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    StatusText.Text = "Failed to save: " + ex.Message;
+                    return false;
+                }
                 _currentFile = dialog.FileName;
                 _savedContent = md;
                 UpdateTitle();
