@@ -148,7 +148,7 @@ namespace ZenveNix
             }
             else if (raw.StartsWith("split:"))
             {
-                if (double.TryParse(raw.Substring(6), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
+                if (double.TryParse(raw.Substring(6), NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
                 {
                     _splitRatio = v;
                     SaveSplit();
@@ -197,7 +197,7 @@ namespace ZenveNix
         private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (!_editorReady) return;
-            await Editor.CoreWebView2.ExecuteScriptAsync("window.findStart(" + System.Text.Json.JsonSerializer.Serialize(SearchBox.Text) + ")");
+            await Editor.CoreWebView2.ExecuteScriptAsync("window.findStart(" + JsonSerializer.Serialize(SearchBox.Text) + ")");
         }
 
         private async void SearchBox_KeyDown(object sender, KeyEventArgs e)
