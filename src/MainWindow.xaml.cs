@@ -142,8 +142,7 @@ namespace ZenveNix
                 }
                 else
                 {
-                    string md = await GetMarkdownAsync();
-                    _savedContent = md;
+                    _savedContent = await GetMarkdownAsync();
                 }
             }
             else if (raw.StartsWith("split:"))
